@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using ProcessPrivileges;
+
+namespace RepairFolderPermissions
+{
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            if (args.Length != 2)
+            {
+                Console.WriteLine("Usage: RepairFolderPermissions.exe <Username> <Path>");
+                // Exiting with 0 here means a wrong argument count is not reported as a failure to
+                // a calling script.
+                Environment.Exit(0);
+            }
+
+            string username = args[0];
+            string folder = args[1];
+            bool status = false;
+
+            try
+            {
+                // UpdatePermissions always returns true, so a failure reported through the return
+                // value of ApplyPermissions is not seen here.
+                status = UpdatePermissions(folder, username);
+            }
+            catch (Exception e)
+            {
+                Log(e.ToString());
+                Environment.ExitCode = 2;
+            }
+
+            // After an exception status is still false, so this branch runs too and the final exit
+            // code is 3 rather than 2.
+            if (!status)
+            {
+                Log("It looks like there was a problem changing the permissions");
+                Environment.ExitCode = 3;
+            }
+        }
+
+        private static bool UpdatePermissions(string folder, string username)
+        {
+            Log("Starting reparing permissions");
+            Process currentProcess = Process.GetCurrentProcess();
+            // The process token must carry these privileges so the owner can be changed on items
+            // the running account cannot otherwise open; they are released when the block ends.
+            using (PrivilegeEnabler privilegeEnabler = new PrivilegeEnabler(currentProcess, Privilege.TakeOwnership, Privilege.Restore))
+            {
+                PermissionHelper helper = new PermissionHelper(username);
+                helper.LogAction = Log;
+
+                // With inheritance on, the top folder is written before its contents, so each
+                // child picks up the parent's rules.
+                helper.PermissionIneritance = true;
+                // Have to use this identity instead of CREATOR OWNER because we have to provide a specific user to inherit from
+                var identity = new NTAccount(username);
+
+                // InheritOnly with ObjectInherit means this entry grants nothing on the folder
+                // itself and is passed down only to the files inside it.
+                var folderAccessRule = new FileSystemAccessRule(identity,
+                                     FileSystemRights.FullControl,
+                                     InheritanceFlags.ObjectInherit,
+                                     PropagationFlags.InheritOnly,
+                                     AccessControlType.Allow);
+                helper.AdditionalFolderAccessRules.Add(folderAccessRule);
+
+                var fileAccessRule = new FileSystemAccessRule(identity,
+                                     FileSystemRights.FullControl,
+                                     InheritanceFlags.None,
+                                     PropagationFlags.None,
+                                     AccessControlType.Allow);
+                helper.AdditionalFileAccessRules.Add(fileAccessRule);
+                
+                helper.ApplyPermissions(folder);
+            }
+            Log("Finished reparing permissions");
+            return true;
+        }
+
+        private static void Log(string message)
+        {
+            Console.WriteLine(message);
+        }
+
+        private static void Log(string message, params object[] values)
+        {
+            Console.WriteLine(message, values);
+        }
+    }
+}
