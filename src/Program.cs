@@ -13,9 +13,7 @@ namespace RepairFolderPermissions
             if (args.Length != 2)
             {
                 Console.WriteLine("Usage: RepairFolderPermissions.exe <Username> <Path>");
-                // Exiting with 0 here means a wrong argument count is not reported as a failure to
-                // a calling script.
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
 
             string username = args[0];
@@ -24,18 +22,15 @@ namespace RepairFolderPermissions
 
             try
             {
-                // UpdatePermissions always returns true, so a failure reported through the return
-                // value of ApplyPermissions is not seen here.
                 status = UpdatePermissions(folder, username);
             }
             catch (Exception e)
             {
                 Log(e.ToString());
                 Environment.ExitCode = 2;
+                return;
             }
 
-            // After an exception status is still false, so this branch runs too and the final exit
-            // code is 3 rather than 2.
             if (!status)
             {
                 Log("It looks like there was a problem changing the permissions");
@@ -47,6 +42,7 @@ namespace RepairFolderPermissions
         {
             Log("Starting reparing permissions");
             Process currentProcess = Process.GetCurrentProcess();
+            bool applied;
             // The process token must carry these privileges so the owner can be changed on items
             // the running account cannot otherwise open; they are released when the block ends.
             using (PrivilegeEnabler privilegeEnabler = new PrivilegeEnabler(currentProcess, Privilege.TakeOwnership, Privilege.Restore))
@@ -76,10 +72,10 @@ namespace RepairFolderPermissions
                                      AccessControlType.Allow);
                 helper.AdditionalFileAccessRules.Add(fileAccessRule);
                 
-                helper.ApplyPermissions(folder);
+                applied = helper.ApplyPermissions(folder);
             }
             Log("Finished reparing permissions");
-            return true;
+            return applied;
         }
 
         private static void Log(string message)
