@@ -56,12 +56,12 @@ namespace RepairFolderPermissions
                 // Have to use this identity instead of CREATOR OWNER because we have to provide a specific user to inherit from
                 var identity = new NTAccount(username);
 
-                // InheritOnly with ObjectInherit means this entry grants nothing on the folder
-                // itself and is passed down only to the files inside it.
+                // The entry grants full control on the folder itself and is passed down to its
+                // subfolders and files.
                 var folderAccessRule = new FileSystemAccessRule(identity,
                                      FileSystemRights.FullControl,
-                                     InheritanceFlags.ObjectInherit,
-                                     PropagationFlags.InheritOnly,
+                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                                     PropagationFlags.None,
                                      AccessControlType.Allow);
                 helper.AdditionalFolderAccessRules.Add(folderAccessRule);
 
