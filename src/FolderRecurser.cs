@@ -36,8 +36,8 @@ namespace RepairFolderPermissions
 
             // Enumeration happens after a pre-order folder action, so the listing is read once the
             // new owner and rules are in place.
-            var watch = Directory.EnumerateDirectories(folder, "*", SearchOption.TopDirectoryOnly);
-            foreach (var f in watch)
+            var folders = Directory.EnumerateDirectories(folder, "*", SearchOption.TopDirectoryOnly);
+            foreach (var f in folders)
             {
                 ProcessFolder(f);
             }
